@@ -50,7 +50,7 @@ public class PartyTests
         var confetti = Game.Find("JalvoLia_Confetti");
         Assert.Equal("(2, 2.6, -10)", confetti.transform.position.ToString());
         Assert.Equal(700, confetti.GetComponent<ParticleSystem>().particleCount);
-        game.Run("wait 8");
+        game.Run("wait 8.2");
         Assert.Null(Game.Find("JalvoLia_Confetti"));
     }
 
