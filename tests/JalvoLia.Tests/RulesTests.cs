@@ -27,6 +27,22 @@ public class RulesTests
     }
 
     [Fact]
+    public void SoloTestRefusesARoomNoAvatarAnActiveExtractionAndTooFewOrTooCloseExtractions()
+    {
+        using var game = new Game();
+        string Solo(params string[] setup) => game.Run(setup) + game.Menu("click Probar Money Rush en solitario") + game.Screen;
+        Assert.Contains("Sal de la sala para iniciar la prueba en solitario.", Solo("room 2 host"));
+        Assert.Contains("Inicia la prueba antes de activar la extracción original.", Solo("leave", "press 1"));
+        Assert.Contains("Este mapa necesita dos puntos de extracción originales para la prueba.", Solo("level 1"));
+        game.Run("level");
+        Game.Find("ExtractionPoint 2").transform.position = new Vector3(3, 0, 20);
+        Assert.Contains("Las dos extracciones están demasiado cerca para separar los equipos.", Solo());
+        Object.DestroyImmediate(PlayerAvatar.instance.gameObject);
+        Assert.Contains("Entra en una partida y espera a que cargue el mapa.", Solo());
+        Assert.Null(Game.Find("MoneyRush_Red_Extraction"));
+    }
+
+    [Fact]
     public void StartMatchPlacesChoicesFirstThenFillsTheSmallerSide()
     {
         using var game = new Game();
