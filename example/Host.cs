@@ -111,7 +111,7 @@ public sealed class Host : IDisposable
                     break;
                 case ("sound", 2): PlaySound(words[1]); break;
                 case ("hurt", 3): Hurt(words[1], Int(words[2])); break;
-                case ("recv", >= 3): Receive(words[1], Int(words[2]), words[3..]); break;
+                case ("recv", >= 3): Receive(words[1], Int(words[2]), words[3..]); Frame(); break;
                 case ("quit", 1):
                     Object.DestroyImmediate(_manager);
                     Frame();
