@@ -305,7 +305,7 @@ public sealed class Host : IDisposable
             var (red, blue) = (_points[0].transform.position, _points[1].transform.position);
             payload = new object[] { Actors(args[0]), Actors(args[1]), red.x, red.y, red.z, blue.x, blue.y, blue.z, Int(args[2]), false, from };
         }
-        else payload = name == "Stop" ? null : args.Select(Int).Cast<object>().Append(1).Take(name == "Score" ? 5 : needed).ToArray();
+        else payload = name == "Stop" ? null : args.Select(Int).Cast<object>().Concat(name == "Score" ? [1] : []).ToArray();
         NetworkedEvent.Receive("JalvoLia.MoneyRush." + name, from, payload);
     }
 
