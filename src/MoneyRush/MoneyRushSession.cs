@@ -970,10 +970,10 @@ internal sealed class MoneyRushSession : MonoBehaviour
     private void UpdateSoloBots()
     {
         // Iterates a copy because a delivery reaching the goal calls FinishMatch, which clears
-        // _soloBots mid-loop.
+        // _soloBots mid-loop; the bots left in the copy are then skipped.
         foreach (var pair in _soloBots.ToArray())
         {
-            var body = pair.Value; if (!body) continue;
+            var body = pair.Value; if (!body || !_soloBots.ContainsKey(pair.Key)) continue;
             var team = _teams[pair.Key];
             var target = team == MoneyRushTeam.Red ? _redPosition : _bluePosition;
             var nextDelivery = _botNextDelivery[pair.Key];
