@@ -6,6 +6,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using JalvoLia.MoneyRush;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -22,7 +23,7 @@ internal sealed class BirthdayMenu : MonoBehaviour
     static Rect _windowRect = new(40, 40, 420, 860);
     static string _statusMessage = "Pulsa F8 para abrir o cerrar este menú.";
 
-    UnityEngine.CursorLockMode _prevLockMode;
+    CursorLockMode _prevLockMode;
     bool _prevCursorVisible;
 
     static GUIStyle _headerLabel;
@@ -82,7 +83,7 @@ internal sealed class BirthdayMenu : MonoBehaviour
         // The slider returns a float, which is rounded and clamped to the same 1–60 range as the
         // config entry. It is written back every frame the window is drawn.
         Plugin.MoneyRushDurationMinutes.Value = Mathf.Clamp(Mathf.RoundToInt(GUILayout.HorizontalSlider(Plugin.MoneyRushDurationMinutes.Value, 1, 60)), 1, 60);
-        var selectedSession = JalvoLia.MoneyRush.MoneyRushSession.Instance;
+        var selectedSession = MoneyRushSession.Instance;
         // A null session means the Money Rush component is still loading.
         GUILayout.Label("Modo para el proximo nivel: " + (selectedSession?.StartOnNextLevel == true ? "MONEY RUSH (2 extracciones)" : "Normal"), TipLabelStyle);
         GUILayout.BeginHorizontal();
@@ -101,15 +102,15 @@ internal sealed class BirthdayMenu : MonoBehaviour
         GUILayout.Label("Bots de prueba: " + _soloBotCount, TipLabelStyle);
         // The test bot count stays within 1–6.
         _soloBotCount = Mathf.Clamp(Mathf.RoundToInt(GUILayout.HorizontalSlider(_soloBotCount, 1, 6)), 1, 6);
-        GUILayout.Label("Bando elegido: " + (JalvoLia.MoneyRush.MoneyRushSession.Instance?.LocalTeamSelectionText ?? "sin elegir"), TipLabelStyle);
+        GUILayout.Label("Bando elegido: " + (MoneyRushSession.Instance?.LocalTeamSelectionText ?? "sin elegir"), TipLabelStyle);
         GUILayout.BeginHorizontal();
         if (GUILayout.Button("Elegir Equipo Rojo", GUILayout.Height(28)))
-            JalvoLia.MoneyRush.MoneyRushSession.Instance?.ChooseTeam(JalvoLia.MoneyRush.MoneyRushTeam.Red);
+            MoneyRushSession.Instance?.ChooseTeam(MoneyRushTeam.Red);
         if (GUILayout.Button("Elegir Equipo Azul", GUILayout.Height(28)))
-            JalvoLia.MoneyRush.MoneyRushSession.Instance?.ChooseTeam(JalvoLia.MoneyRush.MoneyRushTeam.Blue);
+            MoneyRushSession.Instance?.ChooseTeam(MoneyRushTeam.Blue);
         GUILayout.EndHorizontal();
         if (GUILayout.Button("Probar Money Rush en solitario", GUILayout.Height(32))) {
-            var soloSession = JalvoLia.MoneyRush.MoneyRushSession.Instance;
+            var soloSession = MoneyRushSession.Instance;
             if (soloSession == null)
                 SetStatus("El sistema Money Rush todavía está cargando.");
             else {
@@ -119,7 +120,7 @@ internal sealed class BirthdayMenu : MonoBehaviour
         }
         GUILayout.Label("Prueba local: bots suman valores simulados; tú puedes depositar objetos reales.", TipLabelStyle);
         if (GUILayout.Button("Iniciar Money Rush (solo anfitrión)", GUILayout.Height(32))) {
-            var session = JalvoLia.MoneyRush.MoneyRushSession.Instance;
+            var session = MoneyRushSession.Instance;
             if (session == null)
                 SetStatus("El sistema Money Rush todavía está cargando.");
             else {
@@ -128,11 +129,11 @@ internal sealed class BirthdayMenu : MonoBehaviour
             }
         }
         if (GUILayout.Button("Detener Money Rush", GUILayout.Height(26))) {
-            var stopped = JalvoLia.MoneyRush.MoneyRushSession.Instance;
-            if (stopped != null) stopped.StopMatch();
-            SetStatus(stopped != null ? stopped.Status : "Money Rush detenido.");
+            var stopSession = MoneyRushSession.Instance;
+            if (stopSession != null) stopSession.StopMatch();
+            SetStatus(stopSession != null ? stopSession.Status : "Money Rush detenido.");
         }
-        var activeSession = JalvoLia.MoneyRush.MoneyRushSession.Instance;
+        var activeSession = MoneyRushSession.Instance;
         if (activeSession != null)
             GUILayout.Label(activeSession.Status, StatusLabelStyle);
 
@@ -322,7 +323,7 @@ public sealed class Plugin : BaseUnityPlugin
         // Applies every [HarmonyPatch] class in this assembly.
         _harmony.PatchAll();
         gameObject.AddComponent<BirthdayMenu>();
-        gameObject.AddComponent<JalvoLia.MoneyRush.MoneyRushSession>();
+        gameObject.AddComponent<MoneyRushSession>();
         Log.LogInfo($"{PluginName} {PluginVersion} cargado: confeti, audio festivo, Team vs Team: Money Rush.");
     }
 
