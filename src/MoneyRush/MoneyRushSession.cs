@@ -124,7 +124,7 @@ internal sealed class MoneyRushSession : MonoBehaviour
             _status = $"Hay {actors.Length} jugadores; aumenta PlayersPerTeam en el archivo .cfg (actual: {teamCapacity}).";
             return;
         }
-        if ((RoundDirector.instance != null && ExtractionActiveField?.GetValue(RoundDirector.instance) is true))
+        if (RoundDirector.instance != null && ExtractionActiveField?.GetValue(RoundDirector.instance) is true)
         {
             _status = "Inicia Money Rush antes de activar la extracción original.";
             return;
@@ -365,7 +365,7 @@ internal sealed class MoneyRushSession : MonoBehaviour
     {
         var anchors = new List<ExtractionPoint>();
         var roundDirector = RoundDirector.instance;
-        if (roundDirector != null && ExtractionListField?.GetValue(roundDirector) is System.Collections.IEnumerable values)
+        if (roundDirector != null && ExtractionListField?.GetValue(roundDirector) is IEnumerable values)
         {
             foreach (var value in values)
             {
@@ -919,7 +919,7 @@ internal sealed class MoneyRushSession : MonoBehaviour
 
     private void ClearZones()
     {
-        foreach (var marker in _zones) if (marker) UnityEngine.Object.Destroy(marker);
+        foreach (var zone in _zones) if (zone) UnityEngine.Object.Destroy(zone);
         _zones.Clear();
     }
 
